@@ -167,14 +167,12 @@ namespace cyviRix.Framework.Reporting
 		{
 			StringBuilder sbHtml = new StringBuilder();
 			sbHtml.Append("<table width=100%>");
-			sbHtml.Append("<tr><td>Starting:</td><td>" + base.Text + "</td></tr>");
+			sbHtml.Append("<tr><td>Starting:</td><td>" + Text + "</td></tr>");
 			foreach (WorkflowLogStep step in _steps)
 			{
-				// Every step is cast to WorkflowLog, so a plain step at this level throws
-				// InvalidCastException.
-				sbHtml.Append("<tr><td></td><td>"+((WorkflowLog)step).ToHTML()+"</td></tr>");
+				sbHtml.Append("<tr><td></td><td>"+(step is WorkflowLog childLog ? childLog.toHTML() : step.Text)+"</td></tr>");
 			}
-			sbHtml.Append("<tr><td>Ending:</td><td>" + base.Text + "</td></tr>");
+			sbHtml.Append("<tr><td>Ending:</td><td>" + Text + "</td></tr>");
 			sbHtml.Append("</table>");
 			return sbHtml.ToString();
 		}

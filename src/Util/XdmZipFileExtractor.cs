@@ -22,7 +22,7 @@ namespace cyviRix.Framework.Util
         {
             List<ExtractedXml> filesExtracted = new List<ExtractedXml>();
 
-            using (ZipFile zf = ZipFile.Read(zipFileAsBytes))
+            using (ZipFile zf = ZipFile.Read(new MemoryStream(zipFileAsBytes)))
             {
                 // Make sure this is an IHE_XDM zip file.
                 if (!IsIheXdmZipFile(zf))
