@@ -30,5 +30,14 @@ namespace Framework.Activation
                 throw new TypeLoadException("Unable to resolve the type " + typeName);
             return type;
         }
+
+        /// <summary>
+        /// An instance of the type named by aqn, made through its parameterless constructor, which
+        /// need not be public.
+        /// </summary>
+        public static object CreateInstance(string aqn)
+        {
+            return Activator.CreateInstance(GetTypeWithPartialName(aqn, true), true);
+        }
     }
 }

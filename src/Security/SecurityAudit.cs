@@ -1,16 +1,12 @@
 using System;
 using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Security;
-using Neo.Database;
 using Neo;
 using System.Transactions;
-using cyviRix.Framework.ValueTypes;
 using cyviRix.Framework.Util;
 using cyviRix.Framework.Service;
 using cyviRix.Framework.NeoWrapper;
-using cyviRix.Framework.BusinessObjects;
 using Neo.Core;
-using Neo.Database.DbObjectStore;
 using cyviRix.Framework.Context;
 
 namespace cyviRix.Framework.Security

@@ -5,7 +5,6 @@ using cyviRix.Framework.Context;
 using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Util;
 using cyviRix.Framework.Net;
-using cyviRix.Framework.ServerProductVersion;
 using Framework.Activation;
 using System;
 
