@@ -4,6 +4,7 @@ using System.ServiceModel;
 using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Net;
 using cyviRix.Framework.Security;
+using cyviRix.Framework.Service;
 
 namespace cyviRix.Server
 {
@@ -17,13 +18,15 @@ namespace cyviRix.Server
             SecurityManager.Init(securityProviderAQN);
             return new List<ServiceHost>
             {
-                Open(typeof(SecurityManager), typeof(ISecurityManager), baseAddress)
+                Open(typeof(SecurityManager), typeof(ISecurityManager), baseAddress),
+                Open(typeof(LegacySyncTaskManager), typeof(ISyncTaskManager), baseAddress)
             };
         }
 
         private static ServiceHost Open(Type service, Type contract, string baseAddress)
         {
-            var host = new ServiceHost(service, new Uri(baseAddress));
+            // Without a base address of its own, so that the hosts can share it.
+            var host = new ServiceHost(service);
             WCFConnectionCache.AddServiceKnownTypes(host.AddServiceEndpoint(contract, WCFConnectionCache.CreateBinding(), WCFConnectionCache.GetEndpointAddress(contract, baseAddress)));
             host.Open();
             return host;

@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 
 namespace cyviRix.Framework.Context
@@ -8,6 +9,9 @@ namespace cyviRix.Framework.Context
     public class ServerRuntimeContext
     {
         public static ServerRuntimeContext CurrentRuntimeContext { get; } = new ServerRuntimeContext();
+
+        [ThreadStatic]
+        private static Guid _currentUser;
 
         private ServerRuntimeContext()
         {
@@ -36,6 +40,15 @@ namespace cyviRix.Framework.Context
         public string MobileAPIKey { get; set; }
 
         public ServerSecurityContext ServerSecurityContext { get; set; }
+
+        /// <summary>
+        /// The user the current thread works for (see KnownUserCall).
+        /// </summary>
+        public Guid CurrentUser
+        {
+            get { return _currentUser; }
+            set { _currentUser = value; }
+        }
     }
 
     public class MobileAPISettings

@@ -5,8 +5,6 @@ using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Service;
 using Neo;
 using Neo.Core;
-using Neo.Database;
-using Neo.Database.DbDataStore;
 
 namespace cyviRix.Framework.Security
 {

@@ -4,7 +4,6 @@ using Neo.Core;
 using cyviRix.Framework.Interfaces;
 using System.Xml;
 using cyviRix.Framework.NeoWrapper;
-using cyviRix.Framework.BaseObjects;
 using cyviRix.Framework.Service;
  
 

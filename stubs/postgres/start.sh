@@ -27,4 +27,4 @@ fi
 if [ -z "$(psql_admin "-c \"SELECT 1 FROM pg_database WHERE datname = '$DB_NAME'\"")" ]; then
 	psql_admin "-c \"CREATE DATABASE $DB_NAME OWNER $DB_USER\""
 fi
-PGPASSWORD="$DB_PASSWORD" psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U "$DB_USER" -d "$DB_NAME" -f "$ROOT/src/Database/Schema.sql"
+PGOPTIONS="-c client_min_messages=warning" PGPASSWORD="$DB_PASSWORD" psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U "$DB_USER" -d "$DB_NAME" -f "$ROOT/src/Database/Schema.sql"
