@@ -4,14 +4,14 @@ using System;
 namespace Neo.Core
 {
 	/// <summary>
-	/// A date without a time of day; DateTime.MinValue means no value.
+	/// A date as the database stores it; DateTime.MinValue means no value.
 	/// </summary>
 	[Serializable]
 	public class NeoDate
 	{
 		public NeoDate(DateTime dateTime)
 		{
-			DateTime = dateTime.Date;
+			DateTime = dateTime;
 		}
 
 		public DateTime DateTime { get; }
