@@ -63,12 +63,11 @@ namespace cyviRix.Framework.Tests
                 s => s.StartTask(ServerFixture.Database, typeof(TTask).FullName + ", " + typeof(TTask).Assembly.GetName().Name, parameters), ServerFixture.BaseAddress);
         }
 
-        private Guid SignIn(string sid, string name = "probe")
+        private void SignIn(string sid, string name = "probe")
         {
             ServerFixture.NewSession();
             var cred = new UserCredentials { CredentialType = UserCredentials.CredentialTypes.InputCredentialSIDReplication, UserName = name, SID = sid };
             Assert.True(SecurityManagerClient.Logon(_server.Server, ref cred));
-            return Guid.NewGuid();
         }
 
         private static Guid AddPerson(string sid, string name, bool? license = null)
