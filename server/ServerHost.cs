@@ -16,6 +16,7 @@ namespace cyviRix.Server
         public static List<ServiceHost> Open(string baseAddress, string securityProviderAQN)
         {
             SecurityManager.Init(securityProviderAQN);
+            SecurityManager.Init(new MobileApiService());
             return new List<ServiceHost>
             {
                 Open(typeof(SecurityManager), typeof(ISecurityManager), baseAddress),

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Xml;
 
 namespace cyviRix.Framework.ClinicalDocument
@@ -24,12 +23,9 @@ namespace cyviRix.Framework.ClinicalDocument
         {
             try
             {
-                var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-                using (XmlReader reader = XmlReader.Create(new StringReader(_xml), settings))
-                {
-                    return reader.MoveToContent() == XmlNodeType.Element
-                        && reader.LocalName == "ClinicalDocument" && reader.NamespaceURI == Hl7V3Namespace;
-                }
+                var document = new XmlDocument { XmlResolver = null };
+                document.LoadXml(_xml);
+                return document.DocumentElement.LocalName == "ClinicalDocument" && document.DocumentElement.NamespaceURI == Hl7V3Namespace;
             }
             catch (XmlException)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -25,6 +26,13 @@ namespace cyviRix.Framework.Net
             var binding = new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue };
             binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
             binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
+            // A Windows host carries the caller's Windows identity; Mono's WCF cannot.
+            bool.TryParse(ConfigurationManager.AppSettings["WindowsAuthentication"], out bool windowsAuthentication);
+            if (windowsAuthentication)
+            {
+                binding.Security.Mode = BasicHttpSecurityMode.TransportCredentialOnly;
+                binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Windows;
+            }
             return binding;
         }
 

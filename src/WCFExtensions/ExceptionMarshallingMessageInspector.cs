@@ -8,7 +8,7 @@ namespace Framework.WCFExtensions
 {
     /// <summary>
     /// Client side: sends this client's session id in the CustomSessionId message header that
-    /// SecurityManager reads, or as an HTTP header when UseHTTPSessionID is set.
+    /// SecurityManager reads, and as an HTTP header as well when UseHTTPSessionID is set.
     /// </summary>
     public class ExceptionMarshallingMessageInspector : IClientMessageInspector, IEndpointBehavior
     {
@@ -18,6 +18,7 @@ namespace Framework.WCFExtensions
 
         public object BeforeSendRequest(ref Message request, IClientChannel channel)
         {
+            request.Headers.Add(MessageHeader.CreateHeader("CustomSessionId", "", SessionId));
             if (UseHTTPSessionID)
             {
                 if (!request.Properties.TryGetValue(HttpRequestMessageProperty.Name, out object property))
@@ -26,10 +27,6 @@ namespace Framework.WCFExtensions
                     request.Properties.Add(HttpRequestMessageProperty.Name, property);
                 }
                 ((HttpRequestMessageProperty)property).Headers["CustomSessionId"] = SessionId;
-            }
-            else
-            {
-                request.Headers.Add(MessageHeader.CreateHeader("CustomSessionId", "", SessionId));
             }
             return null;
         }

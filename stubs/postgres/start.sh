@@ -1,6 +1,6 @@
 #!/bin/sh
 # Stand-in host for SQL Server: starts PostgreSQL on 127.0.0.1, creates the role and database the
-# settings name (DatabaseUser / DatabasePassword, database "backend") and loads the schema.
+# settings name (DatabaseUser / DatabasePassword; database "backend", or DB_NAME) and loads the schema.
 set -e
 ROOT="$(cd "$(dirname "$0")/../.." && pwd)"
 DB_USER="${DB_USER:-backend}"

@@ -1,11 +1,15 @@
 using System;
+using System.IdentityModel.Tokens.Jwt;
+using System.Linq;
 using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Text;
 using cyviRix.Framework.Context;
 using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Net;
+using cyviRix.Framework.NeoWrapper;
 using cyviRix.Framework.Security;
+using cyviRix.Framework.Service;
 using Framework.WCFExtensions;
 using Xunit;
 
@@ -19,12 +23,6 @@ namespace cyviRix.Framework.Tests
         public SecurityManagerTests(ServerFixture server)
         {
             _server = server;
-        }
-
-        private class MobileApi : IMobileApiService
-        {
-            public string GetJsonWebToken(Guid userUid, string remoteSessionId, string workstation, string server, string database, bool isReplicationDb)
-                => string.Join("|", userUid, remoteSessionId, workstation, server, database, isReplicationDb);
         }
 
         private class RecordingProvider : IExternalcyviRixSecurityProvider
@@ -156,30 +154,29 @@ namespace cyviRix.Framework.Tests
         }
 
         [Fact]
-        public void LogonMobileNeedsThePortAndTheMobileApiService()
+        public void LogonMobileNeedsThePortAndHandsBackASignedToken()
         {
             string session = ServerFixture.NewSession();
             var user = Guid.NewGuid();
-            SecurityManagerClient.LogonMobile(_server.Server, user, "ws1", ServerFixture.Database, false, out int port, out _, out string token, out _, out _);
-            Assert.Equal(0, port);
-            Assert.Null(token);
+            Assert.False(WCFConnectionCache.Invoke<ISecurityManager, bool>(s => s.LogonMobile(user, "ws1", ServerFixture.Database, false, out _, out _, out _, out _, out _), ServerFixture.BaseAddress));
 
             ServerRuntimeContext.CurrentRuntimeContext.MobileAPIPort = 8443;
             ServerRuntimeContext.CurrentRuntimeContext.MobileAPIKey = "key";
-            SecurityManager.Init(new MobileApi());
             try
             {
-                SecurityManagerClient.LogonMobile(_server.Server, user, "ws1", ServerFixture.Database, true, out port, out bool ssl, out token, out string sessionId, out string key);
+                SecurityManagerClient.LogonMobile(_server.Server, user, "ws1", ServerFixture.Database, true, out int port, out bool ssl, out string token, out string sessionId, out string key);
                 Assert.Equal(8443, port);
                 Assert.False(ssl);
-                Assert.Equal(string.Join("|", user, session, "ws1", "127.0.0.1", "backend", true), token);
                 Assert.Equal(session, sessionId);
                 Assert.Equal("key", key);
+                JwtSecurityToken jwt = new JwtSecurityTokenHandler().ReadJwtToken(token);
+                Assert.Equal("HS256", jwt.Header.Alg);
+                Assert.Equal(user.ToString(), jwt.Claims.First(c => c.Type == "userUid").Value);
+                Assert.Equal(session, jwt.Claims.First(c => c.Type == "remoteSessionId").Value);
             }
             finally
             {
                 ServerRuntimeContext.CurrentRuntimeContext.MobileAPIPort = 0;
-                SecurityManager.Init((IMobileApiService)null);
             }
         }
 
@@ -195,13 +192,15 @@ namespace cyviRix.Framework.Tests
         }
 
         [Fact]
-        public void HttpSessionIdIsReadFromTheHttpHeader()
+        public void HttpSessionIdSignInIsFollowedByTasks()
         {
             string session = ServerFixture.NewSession();
             var cred = new UserCredentials { CredentialType = UserCredentials.CredentialTypes.InputCredentialSIDReplication, UserName = "web", SID = "S-1-5-21-WEB" };
             try
             {
                 Assert.True(SecurityManagerClient.Logon(_server.Server, ref cred, useHTTPSessionID: true));
+                Assert.IsType<PrmDataSetSerializer>(WCFConnectionCache.Invoke<ISyncTaskManager, object>(
+                    s => s.StartTask(ServerFixture.Database, "cyviRix.Framework.Security.ValidateUserTask", null), ServerFixture.BaseAddress));
             }
             finally
             {

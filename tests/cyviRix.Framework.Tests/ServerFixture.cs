@@ -15,12 +15,12 @@ namespace cyviRix.Framework.Tests
 {
     /// <summary>
     /// Opens the server's hosts once, through the start program's own code, on the database that
-    /// stubs/postgres/start.sh prepared.
+    /// stubs/postgres/start.sh prepared for them (backend_tests).
     /// </summary>
     public class ServerFixture : IDisposable
     {
         public const string BaseAddress = "http://127.0.0.1:8741/BackendTests/";
-        public static readonly DBContext Database = new DBContext("Server=127.0.0.1;Database=backend");
+        public static readonly DBContext Database = new DBContext("Server=127.0.0.1;Database=backend_tests");
         private readonly List<ServiceHost> _hosts;
 
         public ServerFixture()

@@ -22,6 +22,7 @@ namespace cyviRix.Framework.Tests
                     zip.AddEntry("IHE_XDM/SUBSET01/METADATA.XML", "<ClinicalDocument xmlns=\"urn:hl7-org:v3\"/>");
                     zip.AddEntry("IHE_XDM/SUBSET01/OTHER.xml", "<ClinicalDocument xmlns=\"urn:other\"/>");
                     zip.AddEntry("IHE_XDM/SUBSET01/BROKEN.XML", "<ClinicalDocument");
+                    zip.AddEntry("IHE_XDM/SUBSET01/broken.xml", "<ClinicalDocument xmlns=\"urn:hl7-org:v3\">");
                 }
                 zip.AddEntry("IHE_XDM/SUBSET01/DOC0001.XML", Cda);
                 zip.Save(stream);
