@@ -69,29 +69,37 @@ namespace cyviRix.Framework.NeoWrapper
                 // it is picked up on the next pass rather than lost.
                 manualResetEvent.Reset();
 
-                // A fresh connection is opened per batch and closed once the queue is empty.
-                using (DbConnection connection = sqlLib.CreateConnection())
+                // A fresh connection is opened per batch and closed once the queue is empty. A failed
+                // batch is logged and loses only the item being written; the thread goes on.
+                try
                 {
-                    connection.Open();
-
-                    // Count is read outside the lock, but only this thread dequeues, so a positive
-                    // count stays non-empty until the dequeue.
-                    while (queue.Count > 0)
+                    using (DbConnection connection = sqlLib.CreateConnection())
                     {
-                        lock (queue)
-                        {
-                            Performance performance = queue.Dequeue();
+                        connection.Open();
 
-                            if (sqlLib is PrmSqlLibCe)
+                        // Count is read outside the lock, but only this thread dequeues, so a positive
+                        // count stays non-empty until the dequeue.
+                        while (queue.Count > 0)
+                        {
+                            lock (queue)
                             {
-                                WriteLogCe(connection, performance.BusinessObject, performance.Duration, performance.IsCache);
-                            }
-                            else
-                            {
-                                WriteLog(connection, performance.BusinessObject, performance.Duration, performance.IsCache);
+                                Performance performance = queue.Dequeue();
+
+                                if (sqlLib is PrmSqlLibCe)
+                                {
+                                    WriteLogCe(connection, performance.BusinessObject, performance.Duration, performance.IsCache);
+                                }
+                                else
+                                {
+                                    WriteLog(connection, performance.BusinessObject, performance.Duration, performance.IsCache);
+                                }
                             }
                         }
                     }
+                }
+                catch (Exception e)
+                {
+                    cyviRix.Framework.Util.Logging.LogException("BusinessObjectPerformance", e);
                 }
 
             }
@@ -146,8 +154,6 @@ namespace cyviRix.Framework.NeoWrapper
                     command.Parameters.Add(sqlLib.CreateParameter("name", businessObject));
                     command.Parameters.Add(sqlLib.CreateParameter("workstation", Environment.MachineName));
                     command.Parameters.Add(sqlLib.CreateParameter("iscache", isCache));
-                    // The column is INT while duration is long, so totals beyond the INT range
-                    // fail on write.
                     command.Parameters.Add(sqlLib.CreateParameter("duration", duration));
                     command.ExecuteNonQuery();
                 }
@@ -222,7 +228,7 @@ namespace cyviRix.Framework.NeoWrapper
                 sb.AppendLine("\t\tIsCache BIT NOT NULL,");
                 sb.AppendLine("\t\tWorkstation NVARCHAR(255),");
                 sb.AppendLine("\t\tName NVARCHAR(255),");
-                sb.AppendLine("\t\tDuration INT DEFAULT(0),");
+                sb.AppendLine("\t\tDuration BIGINT DEFAULT(0),");
                 sb.AppendLine("\t\tCount INT DEFAULT(0)");
                 sb.AppendLine(")");
                 sb.AppendLine();

@@ -56,7 +56,7 @@ namespace cyviRix.Framework.NeoWrapper
             // set uncommited state
             this.enableUncommittedReads = ServerRuntimeContext.EnableUncommittedReads;
 
-            if (DbDataStore.traceDataStore.IsTraceErrorEnabled)
+            if (DbDataStore.traceDataStore.IsTraceInformationEnabled)
             {
                 DbDataStore.traceDataStore.TraceInformation("Created PSSqlDataStoreSurrogate for User Uid " + userPRMUid + " server: " + dbServer + " database: " + db);
             }
@@ -127,23 +127,29 @@ namespace cyviRix.Framework.NeoWrapper
 
         public override SyncRowData SaveChanges(DataSet ds, IDataStoreCommand[] dataStoreCommands = null, ICollection<ObjectId> deletedOids = null, int timeout = 30, bool changesOnly = true)
         {                        
-            // Open Connection
-            connection = implFactory.CreateConnection(connectionString);
-            EnsureOpen();
-
-            // Validate Locks
-            ValidateLock(ds);
-
-            // Verify row still unchanged on server
-            VerifyRowUnchanged(ds);
-
-            SyncRowData syncData = base.SaveChanges(ds, dataStoreCommands, deletedOids, timeout, true);
-
-            UpdateRowChanges(ds, syncData);
-
+            // Open Connection, closing the one before
             Close();
+            connection = implFactory.CreateConnection(connectionString);
+            try
+            {
+                EnsureOpen();
 
-            return syncData;
+                // Validate Locks
+                ValidateLock(ds);
+
+                // Verify row still unchanged on server
+                VerifyRowUnchanged(ds);
+
+                SyncRowData syncData = base.SaveChanges(ds, dataStoreCommands, deletedOids, timeout, true);
+
+                UpdateRowChanges(ds, syncData);
+
+                return syncData;
+            }
+            finally
+            {
+                Close();
+            }
         }
 
         public override List<DataTable> GetOrderedTableList(DataTableCollection dtc)
@@ -166,6 +172,7 @@ namespace cyviRix.Framework.NeoWrapper
         {
             PSSqlDataStoreSurrogate ps = new PSSqlDataStoreSurrogate(this.dbServer, this.db, implFactory.GetType(), this.clientInformation);
             ps.userPRMUid = this.userPRMUid;
+            ps.Context = this.context;
 
             return ps;
         }
@@ -311,6 +318,9 @@ namespace cyviRix.Framework.NeoWrapper
                                     }
                                     continue;
                                 }
+
+                                // The row has a date in memory only, so it was changed on the server
+                                throw new SaveException(reader.IsDBNull(1) ? Guid.Empty : reader.GetGuid(1), false);
                             }
 
                             DateTime dbLastModifiedDate = reader.GetDateTime(0);
@@ -319,7 +329,7 @@ namespace cyviRix.Framework.NeoWrapper
                             {
                                 DbDataStore.traceDataStore.TraceInformation("LastModifiedDate on server is {0} and memory is {1}", dbLastModifiedDate, row["LastModifiedDate"]);
                             }
-                            if (Math.Abs(dbLastModifiedDate.Subtract((DateTime)row["LastModifiedDate"]).TotalMilliseconds) > 1000)
+                            if (row["LastModifiedDate"] == DBNull.Value || Math.Abs(dbLastModifiedDate.Subtract((DateTime)row["LastModifiedDate"]).TotalMilliseconds) > 1000)
                             {
                                 Guid dbLastModified = reader.IsDBNull(1) ? Guid.Empty : reader.GetGuid(1);
                                 throw new SaveException(dbLastModified, false);
@@ -424,6 +434,12 @@ namespace cyviRix.Framework.NeoWrapper
 
             int aseq = XmlUtil.GetAttributeValue<int>(ela, "Sequence", 0);
             int bseq = XmlUtil.GetAttributeValue<int>(elb, "Sequence", 0);
+
+            // A zero (empty) sequence sorts after every other, so the order stays transitive
+            if ((aseq == 0) != (bseq == 0))
+            {
+                return aseq == 0 ? 1 : -1;
+            }
 
             // If aseq is less and is not zero 
             if (aseq < bseq && aseq != 0)

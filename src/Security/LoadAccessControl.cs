@@ -39,11 +39,11 @@ namespace cyviRix.Framework.Security
                                 logger.Debug("LoadAccessControl FAILED to load SACList for " + userPRMUid + " rowcount was zero. ");
                         }
                         bool allowedToLogon = false;
-                        foreach (DataRow row in ds.Tables[0].Rows)
+                        foreach (DataRow row in (ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable()).Rows)
                         {
                             if ((string)row["ObjectName"] == "logon")
                             {
-                                allowedToLogon = (SecurityMaskValues)row["permission"] == SecurityMaskValues.Disabled;
+                                allowedToLogon = (SecurityMaskValues)row["permission"] != SecurityMaskValues.Disabled;
                                 break;
                             }
                         }
@@ -54,11 +54,9 @@ namespace cyviRix.Framework.Security
                         if (!identityVerified)
                             SecurityManager.SessionSetData("UserPRMUid", userPRMUid);
 
-                        using (PrmDataSetSerializer serializer = new PrmDataSetSerializer((IObjectStore)objectContext, false))
-                        {
-                            serializer.UseBusinessObjects = true;
-                            return serializer;
-                        }
+                        PrmDataSetSerializer serializer = new PrmDataSetSerializer((IObjectStore)objectContext, false);
+                        serializer.UseBusinessObjects = true;
+                        return serializer;
                     }
                 }
             }

@@ -270,19 +270,23 @@ namespace cyviRix.Framework.Security
 
             if (OperationContext.Current != null && OperationContext.Current.IncomingMessageHeaders != null)
             {
-                string sessionID = OperationContext.Current.IncomingMessageHeaders.GetHeader<string>("CustomSessionId", "");
+                string sessionID = GetRemoteSessionId();
                 if (!string.IsNullOrEmpty(sessionID) && GetSessionState(sessionID) == null)
                 {
                     bool SIDHeaderPresent = OperationContext.Current.IncomingMessageHeaders.FindHeader("PRM_SID", "") >= 0;
                     bool UserNameHeaderPresent = OperationContext.Current.IncomingMessageHeaders.FindHeader("PRM_UserName", "") >= 0;
-                    // Might be a websvc call, lets try to use their header identifiers.
+                    // Might be a websvc call, lets try to use their header identifiers, when the call's own
+                    // Windows identity holds that SID.
                     if (SIDHeaderPresent && UserNameHeaderPresent)
                     {
                         string SID = OperationContext.Current.IncomingMessageHeaders.GetHeader<string>("PRM_SID", "");
                         string userName = OperationContext.Current.IncomingMessageHeaders.GetHeader<string>("PRM_UserName", "");
-                        SessionSetData(sessionID, "UserSID", SID);
-                        SessionSetData(sessionID, "UserName", userName);
-                        SessionSetData(sessionID, "IP", CallingClientIPAddress);
+                        if (!string.IsNullOrEmpty(SID) && SID == ServiceSecurityContext.Current?.WindowsIdentity?.User?.Value)
+                        {
+                            SessionSetData(sessionID, "UserSID", SID);
+                            SessionSetData(sessionID, "UserName", userName);
+                            SessionSetData(sessionID, "IP", CallingClientIPAddress);
+                        }
                     }
                 }
             }
@@ -360,8 +364,8 @@ namespace cyviRix.Framework.Security
                     {
                         trace.TraceInformation("LogonCRAuth - Connection:{0}, IP:{1}", userCred.ConnectionURI, GetConnectedUri());
                     }
+                    SessionSetData("UserPRMUid", KnownUser.SystemUser);
                 }
-                SessionSetData("UserPRMUid", KnownUser.SystemUser);
 
                 if (!string.IsNullOrEmpty(userCred.DbContextString))
                 {
@@ -383,12 +387,16 @@ namespace cyviRix.Framework.Security
                 {
                     trace.TraceInformation("LogonCRAuth - Connection:{0}, IP:{1}", userCred.ConnectionURI, GetConnectedUri());
                 }
-                SessionSetData("UserPRMUid", KnownUser.SystemUser);
+                if (success)
+                {
+                    SessionSetData("UserPRMUid", KnownUser.SystemUser);
+                }
             }
             else if (userCred.CredentialType == UserCredentials.CredentialTypes.InputCredentialSIDReplication)
             {
-                success = true;
-                if (trace.Switch.ShouldTrace(TraceEventType.Information))
+                // The replication peer vouches for the SID it hands on with its challenge response.
+                success = ChallengeResponseAuthenticator.Logon(ref userCred);
+                if (success && trace.Switch.ShouldTrace(TraceEventType.Information))
                 {
                     trace.TraceInformation("LogonSIDAuth - Connection:{0}, IP:{1}", userCred.ConnectionURI, GetConnectedUri());
                 }

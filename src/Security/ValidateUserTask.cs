@@ -38,26 +38,25 @@ namespace cyviRix.Framework.Security
 							"@sid", sid
 						});
 					DataSet ds = ((IObjectStore)objContext).DataSet;
-					// This check reads table 0, while CallValidateUser reads table 1. A failure
-					// here is only audited, and execution continues.
-					if (ds.Tables.Count < 2 || ds.Tables[0].Rows.Count == 0 || ds.Tables[0].Rows[0]["PersonUid"] == DBNull.Value)
+					// Like CallValidateUser, this reads the person from table 1; a failure is audited
+					// and gives null.
+					if (ds.Tables.Count < 2 || ds.Tables[1].Rows.Count == 0 || ds.Tables[1].Rows[0]["PersonUid"] == DBNull.Value)
 					{
 						SecurityAudit.WriteAuditEntry(dbContext, Guid.Empty, string.Format("Failed to validate {0} with sid {1}",
 							SecurityManager.GetSessionUserName(), sid), SecurityManager.GetConnectedUri());
+						return null;
 					}
 					if (ds.Tables.Count == 2 &&
-						ds.Tables[0].Rows.Count == 1 &&
-						(int)ds.Tables[0].Rows[0]["UserPRMCount"] == 0)
+						ds.Tables[1].Rows.Count == 1 &&
+						(int)ds.Tables[1].Rows[0]["UserPRMCount"] == 0)
 					{
 						// When no user accounts exist yet, the session is mapped to the built-in
 						// first user so the initial setup can sign in.
 						SecurityManager.SessionSetData("UserPRMUid", KnownUser.FirstUser);
 					}
-					using (PrmDataSetSerializer ser = new PrmDataSetSerializer(objContext, false))
-					{
-						ser.UseBusinessObjects = true;
-						return ser;
-					}
+					PrmDataSetSerializer ser = new PrmDataSetSerializer(objContext, false);
+					ser.UseBusinessObjects = true;
+					return ser;
 				}
 			}
 		}

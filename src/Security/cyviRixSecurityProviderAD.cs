@@ -121,15 +121,12 @@ namespace cyviRix.Framework.Security
 					}
 				}
 
-				// The SID is what later identifies the user in the practice database. A
-				// caller-supplied UserName is kept, and the identity name only fills an empty one.
+				// The SID is what later identifies the user in the practice database. The user
+				// name comes from the identity too, whatever name the caller supplied.
 				if (ident != null)
 				{
 					log += "wi2 is NOT null. ";
-					if (string.IsNullOrEmpty(userCred.UserName))
-					{
-						userCred.UserName = ident.Name;
-					}
+					userCred.UserName = ident.Name;
 					userCred.SID = ident.User.ToString();
 					success = true;
 				}
@@ -166,7 +163,7 @@ namespace cyviRix.Framework.Security
 					else
 					{
 						log += "LogonUser success! ";
-						WindowsIdentity ident = new WindowsIdentity(token);
+						using (WindowsIdentity ident = new WindowsIdentity(token))
 						if (ident != null)
 						{
 							log += "WILogonUser is NOT null. ";
@@ -286,13 +283,13 @@ namespace cyviRix.Framework.Security
 						}
 						if (!string.IsNullOrEmpty(searchParms.Email))
 						{
-							sb.AppendFormat("(sAMAccountName={0}*)", EscapeLdapFilterValue(searchParms.Email));
+							sb.AppendFormat("(mail={0}*)", EscapeLdapFilterValue(searchParms.Email));
 						}
 						if (!string.IsNullOrEmpty(searchParms.Guid))
 						{
-							// objectGUID and objectSid are binary attributes in the directory. A
-							// string form passed here is compared against that binary value.
-							sb.AppendFormat("(objectGUID={0})", EscapeLdapFilterValue(searchParms.Guid.ToString()));
+							// objectGUID is a binary attribute in the directory, so the Guid's bytes
+							// are given, each escaped as \xx.
+							sb.AppendFormat("(objectGUID={0})", string.Concat(Array.ConvertAll(new Guid(searchParms.Guid).ToByteArray(), b => "\\" + b.ToString("x2"))));
 						}
 						if (!string.IsNullOrEmpty(searchParms.SID))
 						{

@@ -35,13 +35,9 @@ namespace cyviRix.Framework.Security
 
            if (wi != null)
            {
-               // A caller-supplied user name is kept; only an empty one is filled from the Windows
-               // identity.
-               if (string.IsNullOrEmpty(userCred.UserName))
-                   userCred.UserName = wi.Name;
-
-               // The SID always comes from the Windows identity, even when the user name was
-               // supplied by the caller.
+               // The user name and the SID always come from the Windows identity, whatever user
+               // name the caller supplied.
+               userCred.UserName = wi.Name;
                userCred.SID = wi.User.ToString();
 
                // Assume that the windows security has authenticate the account.
@@ -129,14 +125,10 @@ namespace cyviRix.Framework.Security
             {
                 UserDirectoryEntry[] directoryEntries = new UserDirectoryEntry[] { };
                 string originalName = searchParms.SearchOU;
-                // The search OU list takes precedence; the domain is only used when no OU is
-                // given.
-                if (string.IsNullOrEmpty(originalName))
-                    originalName = searchParms.Domain;
 
-                // One LDAP path per semicolon-separated OU, each searched in turn and the results
-                // appended.
-                string[] directoryPaths = GetSearchPaths("LDAP://", originalName);
+                // One LDAP path per semicolon-separated OU under the domain, each searched in turn
+                // and the results appended; the domain itself when no OU is given.
+                string[] directoryPaths = GetSearchPaths("LDAP://", searchParms.Domain, originalName);
 
                 foreach (string directoryPath in directoryPaths)
                 {
@@ -168,15 +160,13 @@ namespace cyviRix.Framework.Security
                             }
                             if (!string.IsNullOrEmpty(searchParms.Email))
                             {
-                                // The email value is matched against sAMAccountName, not the mail
-                                // attribute.
-                                filter.AppendFormat("(sAMAccountName={0}*)", EscapeLdapFilterValue(searchParms.Email));
+                                filter.AppendFormat("(mail={0}*)", EscapeLdapFilterValue(searchParms.Email));
                             }
                             if (!string.IsNullOrEmpty(searchParms.Guid))
                             {
-                                // Guid and SID are matched exactly, using their string form as
-                                // held in the parameters.
-                                filter.AppendFormat("(objectGUID={0})", EscapeLdapFilterValue(searchParms.Guid.ToString()));
+                                // Guid and SID are matched exactly; objectGUID is binary, so the
+                                // Guid's bytes are given, each escaped as \xx.
+                                filter.AppendFormat("(objectGUID={0})", string.Concat(Array.ConvertAll(new Guid(searchParms.Guid).ToByteArray(), b => "\\" + b.ToString("x2"))));
                             }
                             if (!string.IsNullOrEmpty(searchParms.SID))
                             {
@@ -388,8 +378,9 @@ namespace cyviRix.Framework.Security
         /// </summary>
         /// <param name="ldap">LDAP protocol.</param>
         /// <param name="userDomain">Domain name of the user</param>
+        /// <param name="searchOU">The OUs to search, split by ;</param>
         /// <returns>An array of Ldaps if the list is split by ;</returns>
-        private string[] GetSearchPaths(string ldap, string userDomain)
+        private string[] GetSearchPaths(string ldap, string userDomain, string searchOU)
         {
             string domain = "";
             ServerRuntimeContext context = ServerRuntimeContext.CurrentRuntimeContext;
@@ -401,17 +392,19 @@ namespace cyviRix.Framework.Security
                 if (string.IsNullOrEmpty(userDomain))
                     userDomain = Environment.UserDomainName;
 
-                return new string[] { string.Format("{0}{1}", ldap, userDomain) };
+                if (string.IsNullOrEmpty(searchOU))
+                    return new string[] { string.Format("{0}{1}", ldap, userDomain) };
+                domain = userDomain;
             }
 
             // With a server domain but no OU, the path falls back to the process's own domain name
             // rather than the server domain.
-            if (string.IsNullOrEmpty(userDomain))
+            if (string.IsNullOrEmpty(searchOU))
             {
                 return new string[] { string.Format("{0}{1}", ldap, Environment.UserDomainName) };
             }
 
-            string[] searchPaths = userDomain.Split(';');
+            string[] searchPaths = searchOU.Split(';');
             string[] ldaps = new string[searchPaths.Length];
             int i = 0;
 

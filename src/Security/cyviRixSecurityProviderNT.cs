@@ -29,10 +29,7 @@ namespace cyviRix.Framework.Security
 			WindowsIdentity wi = ServiceSecurityContext.Current.WindowsIdentity;
 			if (wi != null)
 			{
-				if (string.IsNullOrEmpty(userCred.UserName))
-				{
-					userCred.UserName = wi.Name;
-				}
+				userCred.UserName = wi.Name;
 				userCred.SID = wi.User.ToString();
 				success = true;
 			}
@@ -71,8 +68,7 @@ namespace cyviRix.Framework.Security
 						{
 							// Looks for an exact account name with any "*" removed, so a prefix
 							// like "smi*" becomes the exact name "smi". When the name is not found
-							// or a property read fails, the exception is swallowed and the method
-							// falls through to list all users.
+							// or a property read fails, no user is returned.
 							using (DirectoryEntry child = de.Children.Find(searchParms.AccountName.Replace("*", "")))
 							{
 								if (child != null)
@@ -92,6 +88,7 @@ namespace cyviRix.Framework.Security
 						}
 						catch (Exception)
 						{
+							return new UserDirectoryEntry[0];
 						}
 					}// else get them all
 					// WinNT children include groups and other objects, so only the "User" schema
@@ -124,6 +121,7 @@ namespace cyviRix.Framework.Security
 							entries[result].PhoneNumber = "";
 							result++;
 						}
+						child.Dispose();
 					}
 					return entries.ToArray();
 				}

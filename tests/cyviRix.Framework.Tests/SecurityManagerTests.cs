@@ -3,6 +3,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Security.Cryptography;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Text;
 using cyviRix.Framework.Context;
 using cyviRix.Framework.Interfaces;
@@ -10,6 +11,7 @@ using cyviRix.Framework.Net;
 using cyviRix.Framework.NeoWrapper;
 using cyviRix.Framework.Security;
 using cyviRix.Framework.Service;
+using Framework.Activation;
 using Framework.WCFExtensions;
 using Xunit;
 
@@ -34,7 +36,7 @@ namespace cyviRix.Framework.Tests
             public UserDirectoryEntry[] cyviRixDirectorySearch(UserDirectoryEntry searchParms) { Searched = searchParms; return new[] { searchParms }; }
         }
 
-        private static string ReplicationResponse(string challenge)
+        public static string ReplicationResponse(string challenge)
         {
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes("test secret")))
                 return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(challenge)));
@@ -85,6 +87,7 @@ namespace cyviRix.Framework.Tests
             string other = ServerFixture.NewSession();
             Assert.False(Logon(UserCredentials.CredentialTypes.InputCredentialChallengeResponse, "peer", ReplicationResponse(session), out _));
             Assert.Equal("", Session(other)["UserSID"]);
+            Assert.Null(Session(other)["UserPRMUid"]);
         }
 
         [Fact]
@@ -102,10 +105,12 @@ namespace cyviRix.Framework.Tests
         }
 
         [Fact]
-        public void SidReplicationTakesTheGivenSidAndLogoffSetsTheSessionOffline()
+        public void SidReplicationTakesTheVouchedSidAndLogoffSetsTheSessionOffline()
         {
             string session = ServerFixture.NewSession();
             var cred = new UserCredentials { CredentialType = UserCredentials.CredentialTypes.InputCredentialSIDReplication, UserName = "replicated", SID = "S-1-5-21-99" };
+            Assert.False(SecurityManagerClient.Logon(_server.Server, ref cred));
+            cred.Password = ReplicationResponse(session);
             Assert.True(SecurityManagerClient.Logon(_server.Server, ref cred));
             Assert.Equal("S-1-5-21-99", Session(session)["UserSID"]);
             SecurityManagerClient.Logoff(_server.Server);
@@ -195,18 +200,54 @@ namespace cyviRix.Framework.Tests
         public void HttpSessionIdSignInIsFollowedByTasks()
         {
             string session = ServerFixture.NewSession();
-            var cred = new UserCredentials { CredentialType = UserCredentials.CredentialTypes.InputCredentialSIDReplication, UserName = "web", SID = "S-1-5-21-WEB" };
+            var cred = new UserCredentials { CredentialType = UserCredentials.CredentialTypes.InputCredentialSIDReplication, UserName = "web", SID = "S-1-5-21-WEB", Password = ReplicationResponse(session) };
             try
             {
                 Assert.True(SecurityManagerClient.Logon(_server.Server, ref cred, useHTTPSessionID: true));
-                Assert.IsType<PrmDataSetSerializer>(WCFConnectionCache.Invoke<ISyncTaskManager, object>(
-                    s => s.StartTask(ServerFixture.Database, "cyviRix.Framework.Security.ValidateUserTask", null), ServerFixture.BaseAddress));
             }
             finally
             {
                 ExceptionMarshallingMessageInspector.UseHTTPSessionID = false;
             }
             Assert.Equal("S-1-5-21-WEB", Session(session)["UserSID"]);
+
+            // A web client that sends the session id in the HTTP header alone.
+            var factory = new ChannelFactory<ISyncTaskManager>(WCFConnectionCache.CreateBinding(), WCFConnectionCache.GetEndpointAddress(typeof(ISyncTaskManager), ServerFixture.BaseAddress));
+            WCFConnectionCache.AddServiceKnownTypes(factory.Endpoint);
+            ISyncTaskManager channel = factory.CreateChannel();
+            using (new OperationContextScope((IContextChannel)channel))
+            {
+                var http = new HttpRequestMessageProperty();
+                http.Headers["CustomSessionId"] = session;
+                OperationContext.Current.OutgoingMessageProperties[HttpRequestMessageProperty.Name] = http;
+                Assert.Equal("S-1-5-21-WEB|web", channel.StartTask(ServerFixture.Database, typeof(SessionProbeTask).AssemblyQualifiedName, new object[0]));
+            }
+            factory.Close();
+        }
+
+        [Fact]
+        public void DirectorySearchFiltersByMailAndBinaryGuidUnderTheDomainsOUs()
+        {
+            var search = new UserDirectoryEntry { Email = "jdoe@corp.example", Guid = "0f8fad5b-d9cb-469f-a165-70867728950e", SearchOU = "Staff;Doctors", Domain = "corp.example" };
+            // No directory answers here, so each search fails with the path and filter it reached.
+            string Trail(string provider) => Assert.ThrowsAny<Exception>(() => ((IExternalcyviRixSecurityProvider)TypeResolver.CreateInstance(
+                "cyviRix.Framework.Security." + provider + ", cyviRix.Framework")).cyviRixDirectorySearch(search)).Message;
+            const string filter = "(mail=jdoe@corp.example*)(objectGUID=\\5b\\ad\\8f\\0f\\cb\\d9\\9f\\46\\a1\\65\\70\\86\\77\\28\\95\\0e))";
+            Assert.EndsWith(filter, Trail("cyviRixSecurityProviderAD"));
+            string trail = Trail("cyviRixSecurityProviderADPlus");
+            Assert.StartsWith("Active Directory Error: Directory Path: LDAP://ou=Staff,dc=corp,dc=example :", trail);
+            Assert.EndsWith(filter, trail);
+
+            ServerRuntimeContext.CurrentRuntimeContext.ServerSecurityContext.Domain = "corp.example";
+            try
+            {
+                search.SearchOU = null;
+                Assert.StartsWith("Active Directory Error: Directory Path: LDAP://" + Environment.UserDomainName + " :", Trail("cyviRixSecurityProviderADPlus"));
+            }
+            finally
+            {
+                ServerRuntimeContext.CurrentRuntimeContext.ServerSecurityContext.Domain = null;
+            }
         }
 
         private class ClearTimer : SecurityManager

@@ -65,8 +65,8 @@ namespace cyviRix.Framework.Tests
 
         private void SignIn(string sid, string name = "probe")
         {
-            ServerFixture.NewSession();
-            var cred = new UserCredentials { CredentialType = UserCredentials.CredentialTypes.InputCredentialSIDReplication, UserName = name, SID = sid };
+            string session = ServerFixture.NewSession();
+            var cred = new UserCredentials { CredentialType = UserCredentials.CredentialTypes.InputCredentialSIDReplication, UserName = name, SID = sid, Password = SecurityManagerTests.ReplicationResponse(session) };
             Assert.True(SecurityManagerClient.Logon(_server.Server, ref cred));
         }
 
@@ -98,8 +98,7 @@ namespace cyviRix.Framework.Tests
             string sid = "S-1-5-21-" + Guid.NewGuid().ToString("N");
             AddPerson("S-1-5-21-other" + Guid.NewGuid().ToString("N"), "other");
             SignIn(sid, "stranger");
-            var result = (PrmDataSetSerializer)Run<ValidateUserTask>();
-            Assert.Equal(DBNull.Value, result.DataSet.Tables[0].Rows[0]["PersonUid"]);
+            Assert.Null(Run<ValidateUserTask>());
             Assert.Equal("Failed to validate stranger with sid " + sid, ServerFixture.WaitForAudit(sid));
         }
 
@@ -132,14 +131,14 @@ namespace cyviRix.Framework.Tests
             string sid = "S-1-5-21-" + Guid.NewGuid().ToString("N");
             Guid uid = AddPerson(sid, "acl");
             ServerFixture.Sql("INSERT INTO AccessControl (PersonUid, ObjectName, Permission) VALUES (@Uid, 'logon', @Permission), (@Uid, 'reports', 1)",
-                "@Uid", uid, "@Permission", (int)SecurityMaskValues.Disabled);
+                "@Uid", uid, "@Permission", 1);
             SignIn(sid, "alloweduser");
             var acl = (PrmDataSetSerializer)Run<LoadAccessControl>(uid, true);
             Assert.Equal(2, acl.DataSet.Tables[0].Rows.Count);
             Assert.Equal("The user alloweduser was allowed login", ServerFixture.WaitForAudit("alloweduser"));
             Assert.Equal(uid, SecurityManager.GetSessionState(ExceptionMarshallingMessageInspector.SessionId)["UserPRMUid"]);
 
-            ServerFixture.Sql("UPDATE AccessControl SET Permission = 1 WHERE PersonUid = @Uid", "@Uid", uid);
+            ServerFixture.Sql("UPDATE AccessControl SET Permission = @Permission WHERE PersonUid = @Uid", "@Uid", uid, "@Permission", (int)SecurityMaskValues.Disabled);
             SignIn(sid, "denieduser");
             Run<LoadAccessControl>(uid, true);
             Assert.Equal("The user denieduser was denied login", ServerFixture.WaitForAudit("denieduser"));
@@ -168,7 +167,7 @@ namespace cyviRix.Framework.Tests
         }
 
         [Fact]
-        public void VerifyAuthenticatedFillsANewSessionFromPrmHeaders()
+        public void VerifyAuthenticatedTakesPrmHeadersOnlyFromTheirWindowsIdentity()
         {
             ServerFixture.NewSession();
             using (var client = WCFConnectionCache.GetClient<ISyncTaskManager>(ServerFixture.BaseAddress))
@@ -176,7 +175,7 @@ namespace cyviRix.Framework.Tests
             {
                 OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("PRM_SID", "", "S-1-5-21-WEBSVC"));
                 OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("PRM_UserName", "", "websvc"));
-                Assert.Equal("S-1-5-21-WEBSVC|websvc", client.Call.StartTask(ServerFixture.Database, typeof(SessionProbeTask).AssemblyQualifiedName, new object[0]));
+                Assert.ThrowsAny<FaultException>(() => client.Call.StartTask(ServerFixture.Database, typeof(SessionProbeTask).AssemblyQualifiedName, new object[0]));
             }
         }
 
