@@ -132,16 +132,17 @@ namespace cyviRix.Framework.Tests
             Guid uid = AddPerson(sid, "acl");
             ServerFixture.Sql("INSERT INTO AccessControl (PersonUid, ObjectName, Permission) VALUES (@Uid, 'logon', @Permission), (@Uid, 'reports', 1)",
                 "@Uid", uid, "@Permission", 1);
-            SignIn(sid, "alloweduser");
+            string allowed = "allowed" + Guid.NewGuid().ToString("N"), denied = "denied" + Guid.NewGuid().ToString("N");
+            SignIn(sid, allowed);
             var acl = (PrmDataSetSerializer)Run<LoadAccessControl>(uid, true);
             Assert.Equal(2, acl.DataSet.Tables[0].Rows.Count);
-            Assert.Equal("The user alloweduser was allowed login", ServerFixture.WaitForAudit("alloweduser"));
+            Assert.Equal("The user " + allowed + " was allowed login", ServerFixture.WaitForAudit(allowed));
             Assert.Equal(uid, SecurityManager.GetSessionState(ExceptionMarshallingMessageInspector.SessionId)["UserPRMUid"]);
 
             ServerFixture.Sql("UPDATE AccessControl SET Permission = @Permission WHERE PersonUid = @Uid", "@Uid", uid, "@Permission", (int)SecurityMaskValues.Disabled);
-            SignIn(sid, "denieduser");
+            SignIn(sid, denied);
             Run<LoadAccessControl>(uid, true);
-            Assert.Equal("The user denieduser was denied login", ServerFixture.WaitForAudit("denieduser"));
+            Assert.Equal("The user " + denied + " was denied login", ServerFixture.WaitForAudit(denied));
 
             SignIn("S-1-5-21-someone-else", "intruder");
             acl = (PrmDataSetSerializer)Run<LoadAccessControl>(uid);
