@@ -101,14 +101,14 @@ namespace cyviRix.Framework.Security
             if (context != null)
             {
                 MessageHeaders headers = context.IncomingMessageHeaders;
-                int num1 = headers.FindHeader(headerName, "");
-                if (num1 == -1 && WebOperationContext.Current != null)
+                int headerIndex = headers.FindHeader(headerName, "");
+                if (headerIndex == -1 && WebOperationContext.Current != null)
                 {
                     sessionID = WebOperationContext.Current.IncomingRequest.Headers.Get(headerName);
                 }
-                if (num1 != -1)
+                if (headerIndex != -1)
                 {
-                    sessionID = headers.GetHeader<string>(num1);
+                    sessionID = headers.GetHeader<string>(headerIndex);
                 }
             }
             return sessionID;
@@ -167,17 +167,16 @@ namespace cyviRix.Framework.Security
             {
                 return null;
             }
-            SessionState.SessionData obj = _sessionState.GetSessionData(id);
-            return obj;
+            return _sessionState.GetSessionData(id);
         }
 
         public static List<string> SessionDataList()
         {
-            List<string> UserList = new List<string>();
-            List<SessionState.SessionData> ds = _sessionState.GetSessionDataList();
-            foreach (SessionState.SessionData data in ds)
+            List<string> userList = new List<string>();
+            List<SessionState.SessionData> sessions = _sessionState.GetSessionDataList();
+            foreach (SessionState.SessionData data in sessions)
             {
-                UserList.Add(String.Format("User: {0} - {1}  Date {2}  Refresh {3}  Hostname: {4}  IP: {5}"
+                userList.Add(String.Format("User: {0} - {1}  Date {2}  Refresh {3}  Hostname: {4}  IP: {5}"
                     , data["UserName"]
                     , data["State"]
                     , data["Date"]
@@ -185,7 +184,7 @@ namespace cyviRix.Framework.Security
                     , data["Hostname"]
                     , data["IP"]));
             }
-            return UserList;
+            return userList;
         }
 
         static protected void clearTimer_Elapsed(object sender, ElapsedEventArgs e)
@@ -369,8 +368,8 @@ namespace cyviRix.Framework.Security
 
                 if (!string.IsNullOrEmpty(userCred.DbContextString))
                 {
-                    DBContext DbCtx = new DBContext(userCred.DbContextString);
-                    using (var objectContext = DbCtx.GetObjectContext("SecurityManager::Logon", true))
+                    DBContext dbCtx = new DBContext(userCred.DbContextString);
+                    using (var objectContext = dbCtx.GetObjectContext("SecurityManager::Logon", true))
                     {
                         var cmd = new DbObjectContextCommand("UPDATE ListCacheMachine SET Status = @flag WHERE URL = @username");
                         cmd.AddParameter("@username", userCred.UserName);
@@ -434,13 +433,13 @@ namespace cyviRix.Framework.Security
                         }
 
                     }
-                    catch (Exception xPt)
+                    catch (Exception ex)
                     {
                         if (trace.Switch.ShouldTrace(TraceEventType.Information))
                         {
-                            trace.TraceInformation("Logon - The warning is disabled because of {0}", xPt.Message);
+                            trace.TraceInformation("Logon - The warning is disabled because of {0}", ex.Message);
                         }
-                        userCred.PasswordExpirationException = xPt.Message;
+                        userCred.PasswordExpirationException = ex.Message;
                         userCred.PasswordExpirationInDays = -2; // If their even are errors in this, Do not fail this test due to this.
                     }
                 }
@@ -530,14 +529,11 @@ namespace cyviRix.Framework.Security
         {
             using (ObjectContext objectContext = dbContext.GetObjectContext("SetUserPRMLocalData", true))
             {
-                DbObjectContextCommand dcmd = null;
-                string cmdText = string.Format("UPDATE UserPRM Set LocalLogin=@localLogin, LocalSID=@localSID WHERE SID = @Sid");
-                dcmd = new DbObjectContextCommand(cmdText);
+                DbObjectContextCommand dcmd = new DbObjectContextCommand("UPDATE UserPRM Set LocalLogin=@localLogin, LocalSID=@localSID WHERE SID = @Sid");
                 dcmd.AddParameter("@localSID", localSID);
                 dcmd.AddParameter("@localLogin", localLogin);
                 dcmd.AddParameter("@Sid", GetSessionUserSID());
-                int ret = objectContext.ExecuteNonQuery(dcmd);
-                return ret == 1;
+                return objectContext.ExecuteNonQuery(dcmd) == 1;
             }
         }
         #endregion

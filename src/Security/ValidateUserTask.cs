@@ -145,12 +145,12 @@ namespace cyviRix.Framework.Security
 			{
 				if (ds != null && ds.Tables.Count >= 2 && ds.Tables[1].Rows.Count >= 1)
 				{
-					Guid userSID = (Guid)ds.Tables[1].Rows[0]["PersonUid"];
-					if (userSID != Guid.Empty)
+					Guid personUid = (Guid)ds.Tables[1].Rows[0]["PersonUid"];
+					if (personUid != Guid.Empty)
 					{
 						LoadAccessControl accessControl = new LoadAccessControl();
-						accessControl.LoadAccessControlServer(dbContext, userSID, true, true);
-						loginEle.SetAttribute("SID", userSID.ToString());
+						accessControl.LoadAccessControlServer(dbContext, personUid, true, true);
+						loginEle.SetAttribute("SID", personUid.ToString());
 						loginEle.SetAttribute("UserName", ds.Tables[1].Rows[0]["Name"] as string);
 						bool? licensed = ds.Tables[1].Rows[0]["DralanoMobileLicense"] as bool?;
 						// Lowercased so that clients receive "true" or "false" rather than .NET's
@@ -169,11 +169,11 @@ namespace cyviRix.Framework.Security
 			{
 				if (ds != null && ds.Tables.Count >= 2 && ds.Tables[1].Rows.Count >= 1)
 				{
-					Guid userSID = (Guid)ds.Tables[1].Rows[0]["PersonUid"];
-					if (userSID != Guid.Empty)
+					Guid personUid = (Guid)ds.Tables[1].Rows[0]["PersonUid"];
+					if (personUid != Guid.Empty)
 					{
 						LoadAccessControl accessControl = new LoadAccessControl();
-						accessControl.LoadAccessControlServer(dbContext, userSID, true, false);
+						accessControl.LoadAccessControlServer(dbContext, personUid, true, false);
 						success = true;
 					}
 				}

@@ -410,8 +410,7 @@ namespace cyviRix.Framework.Security
 				}
 				else if (name == "objectGUID")
 				{
-					Guid g = new Guid((byte[])searchResult.Properties[name][0]);
-					s = g.ToString();
+					s = new Guid((byte[])searchResult.Properties[name][0]).ToString();
 				}
 				else
 				{

@@ -95,13 +95,13 @@ namespace cyviRix.Framework.Security
 
                     // PasswordExpirationDate is read through the ADSI COM interface, as the
                     // managed principal does not expose it.
-                    ActiveDs.IADsUser userDE = de.NativeObject as ActiveDs.IADsUser;
-                    if (userDE == null)
+                    ActiveDs.IADsUser adsUser = de.NativeObject as ActiveDs.IADsUser;
+                    if (adsUser == null)
                     {
                         throw new cyviRix.Framework.Exceptions.DeveloperException("The IADsUser could not be created");
                     }
 
-                    DateTime expirationDateTime = userDE.PasswordExpirationDate;
+                    DateTime expirationDateTime = adsUser.PasswordExpirationDate;
                     // Compared with local time; the fractional day is truncated, so 2.9 days left
                     // returns 2.
                     TimeSpan diff = expirationDateTime.Subtract(DateTime.Now);
@@ -124,11 +124,11 @@ namespace cyviRix.Framework.Security
             try
             {
                 UserDirectoryEntry[] directoryEntries = new UserDirectoryEntry[] { };
-                string originalName = searchParms.SearchOU;
+                string searchOU = searchParms.SearchOU;
 
                 // One LDAP path per semicolon-separated OU under the domain, each searched in turn
                 // and the results appended; the domain itself when no OU is given.
-                string[] directoryPaths = GetSearchPaths("LDAP://", searchParms.Domain, originalName);
+                string[] directoryPaths = GetSearchPaths("LDAP://", searchParms.Domain, searchOU);
 
                 foreach (string directoryPath in directoryPaths)
                 {
@@ -217,9 +217,9 @@ namespace cyviRix.Framework.Security
 
                                         if (logger.IsDebugEnabled)
                                         {
-                                            StringBuilder search = new StringBuilder(searchResult.Path);
-                                            search.AppendLine();
-                                            search.AppendFormat("AccountName {0}, LastName {1}, FirstName {2}, Email {3}, PhoneNumber {4}, Description {5}, SID {6}, Guid {7} ", 
+                                            StringBuilder debugText = new StringBuilder(searchResult.Path);
+                                            debugText.AppendLine();
+                                            debugText.AppendFormat("AccountName {0}, LastName {1}, FirstName {2}, Email {3}, PhoneNumber {4}, Description {5}, SID {6}, Guid {7} ", 
                                                          directorySearchEntries[numberOfResults].AccountName,
                                                          directorySearchEntries[numberOfResults].LastName, 
                                                          directorySearchEntries[numberOfResults].FirstName, 
@@ -228,8 +228,8 @@ namespace cyviRix.Framework.Security
                                                          directorySearchEntries[numberOfResults].Description,
                                                          directorySearchEntries[numberOfResults].SID, 
                                                          directorySearchEntries[numberOfResults].Guid);
-                                            search.AppendLine();
-                                            logger.Debug(search);
+                                            debugText.AppendLine();
+                                            logger.Debug(debugText);
                                         }
                                         numberOfResults++;
                                     }
@@ -246,7 +246,7 @@ namespace cyviRix.Framework.Security
                                 // Grows the result by only the kept entries, so the trailing
                                 // unused slots of the intermediate array are never copied.
                                 Array.Resize<UserDirectoryEntry>(ref directoryEntries, numberOfResults + directoryEntries.Length);
-                                // Copy the list from the originalName
+                                // Copy the list from this search path
                                 Array.Copy(directorySearchEntries, 0, directoryEntries, i, numberOfResults);
                             }
                         }
@@ -282,12 +282,11 @@ namespace cyviRix.Framework.Security
                 {
                     // objectSid and objectGUID come back as raw bytes and are converted to their
                     // usual string forms.
-                    returnValue = (new SecurityIdentifier((byte[])searchResult.Properties[name][0], 0).ToString());
+                    returnValue = new SecurityIdentifier((byte[])searchResult.Properties[name][0], 0).ToString();
                 }
                 else if (name == "objectGUID")
                 {
-                    Guid g = new Guid((byte[])searchResult.Properties[name][0]);
-                    returnValue = g.ToString();
+                    returnValue = new Guid((byte[])searchResult.Properties[name][0]).ToString();
                 }
                 else
                 {
@@ -295,7 +294,7 @@ namespace cyviRix.Framework.Security
                 }
             }
 
-            return (returnValue);
+            return returnValue;
         }
         #endregion
 
