@@ -113,8 +113,7 @@ namespace cyviRix.Framework.Reporting
 
 		public WorkflowLog AddNode(string sectionName)
 		{
-			WorkflowLog nextLevel = WorkflowLog.Create(sectionName, this);
-			return nextLevel;
+			return WorkflowLog.Create(sectionName, this);
 		}
 
 		public WorkflowLogStep Add(string stepText)
@@ -140,7 +139,7 @@ namespace cyviRix.Framework.Reporting
 		private WorkflowLog addWorkflowLog(WorkflowLog parentWorkflowLog , string sectionName)
 		{
 			WorkflowLog nextLevel = new WorkflowLog(parentWorkflowLog, sectionName, _tabWidth);
-			_steps.Add((WorkflowLogStep) nextLevel);
+			_steps.Add(nextLevel);
 			return nextLevel;
 		}
 
@@ -237,8 +236,7 @@ namespace cyviRix.Framework.Reporting
 				throw new cyviRix.Framework.Exceptions.DeveloperException("Badly Formed Workflow Xml document");
 			}
 			//get the outter most step
-			WorkflowLog result = fromXMLNode(root.ChildNodes[0]);
-			return result;
+			return fromXMLNode(root.ChildNodes[0]);
 		}
 
 		private static WorkflowLog fromXMLNode(XmlNode node)

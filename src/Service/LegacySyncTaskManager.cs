@@ -20,8 +20,7 @@ namespace cyviRix.Framework.Service
         private static ISyncTaskInstanceCreatorFactory GetSyncTaskInstanceCreatorFactory()
         {
             var compositionRoot = CircularDependencyCompositionRootFactory.GetCompositionRoot();
-            var synTaskInstanceCreatorFactory = compositionRoot.GetInstance<ISyncTaskInstanceCreatorFactory>();
-            return synTaskInstanceCreatorFactory;
+            return compositionRoot.GetInstance<ISyncTaskInstanceCreatorFactory>();
         }
     }
 }

@@ -23,21 +23,18 @@ namespace cyviRix.Framework.Types
             where T : InstanceUidWithObjectType
         {
             // An empty list gives an empty list; a null inList throws before any conversion.
-            var outList =
-                inList.ConvertAll(ConvertInstanceUidWithObjectTypeInstance<T>);
-
-            return outList;
+            return inList.ConvertAll(ConvertInstanceUidWithObjectTypeInstance<T>);
         }
 
-        public static T ConvertInstanceUidWithObjectTypeInstance<T>(SerializeableInstanceUidWithObjectType x)
+        public static T ConvertInstanceUidWithObjectTypeInstance<T>(SerializeableInstanceUidWithObjectType serializableInstance)
             where T : InstanceUidWithObjectType
         {
             // T has no new() constraint, so a T without a public parameterless constructor fails
             // here at run time rather than at compile time.
-            var y = (T) Activator.CreateInstance(typeof(T));
-            y.ObjectType = TypeResolver.GetTypeWithPartialName(x.ObjectType, true);
-            y.Uid = x.Uid;
-            return y;
+            var instance = (T) Activator.CreateInstance(typeof(T));
+            instance.ObjectType = TypeResolver.GetTypeWithPartialName(serializableInstance.ObjectType, true);
+            instance.Uid = serializableInstance.Uid;
+            return instance;
         }
     }
 }

@@ -91,8 +91,7 @@ namespace cyviRix.Framework.Types
 
         public override string ToString()
         {
-            var str = string.Format("BaseType: {0} Uid: {1}", BaseType.GetDescription(), Uid);
-            return str;
+            return string.Format("BaseType: {0} Uid: {1}", BaseType.GetDescription(), Uid);
         }
     }
 
@@ -198,11 +197,11 @@ namespace cyviRix.Framework.Types
             return t.PrmEntityType == PrmEntityIdentifierType.MedicalServiceProvider;
         }
 
-        public static void SetMedicalServiceProvider(this PrmEntityIdentifier t, Guid mmedicalServiceProviderUid)
+        public static void SetMedicalServiceProvider(this PrmEntityIdentifier t, Guid medicalServiceProviderUid)
         {
-            t.Uid = mmedicalServiceProviderUid;
+            t.Uid = medicalServiceProviderUid;
             t.PrmEntityType = PrmEntityIdentifierType.MedicalServiceProvider;
-            t.PrmEntityBaseIdentifier.SetCorporationUid(mmedicalServiceProviderUid);
+            t.PrmEntityBaseIdentifier.SetCorporationUid(medicalServiceProviderUid);
         }
 
         public static Guid GetEmployer(this PrmEntityIdentifier t)
@@ -235,11 +234,11 @@ namespace cyviRix.Framework.Types
             return t.PrmEntityType == PrmEntityIdentifierType.InsuranceCarrier;
         }
 
-        public static void SetInsuranceCarrier(this PrmEntityIdentifier t, Guid employerUid)
+        public static void SetInsuranceCarrier(this PrmEntityIdentifier t, Guid insuranceCarrierUid)
         {
-            t.Uid = employerUid;
+            t.Uid = insuranceCarrierUid;
             t.PrmEntityType = PrmEntityIdentifierType.InsuranceCarrier;
-            t.PrmEntityBaseIdentifier.SetCorporationUid(employerUid);
+            t.PrmEntityBaseIdentifier.SetCorporationUid(insuranceCarrierUid);
         }
 
 

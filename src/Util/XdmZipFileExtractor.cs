@@ -75,8 +75,7 @@ namespace cyviRix.Framework.Util
                 // The reader uses its default encoding detection; the reader is not disposed, but
                 // the memory stream is disposed by the using block.
                 StreamReader sr = new StreamReader(ms);
-                string fileContents = sr.ReadToEnd();
-                return fileContents;
+                return sr.ReadToEnd();
             }
         }
 
